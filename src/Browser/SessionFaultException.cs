@@ -10,6 +10,16 @@ public sealed class SessionFaultException : Exception
     private string sessionIdentifier_;
 
     /// <summary>
+    /// Creates the fault for one session identifier; the message names that identifier.
+    /// </summary>
+    public SessionFaultException(SessionFaultKind faultKind, string sessionIdentifier)
+        : base($"Browser session '{sessionIdentifier}' could not be used: {faultKind}.")
+    {
+        faultKind_ = faultKind;
+        sessionIdentifier_ = sessionIdentifier;
+    }
+
+    /// <summary>
     /// Gets the caller-supplied session identifier that failed to resolve.
     /// </summary>
     public string SessionIdentifier => sessionIdentifier_;

@@ -20,7 +20,7 @@ public sealed class ExtractionTools
 
     private IPage PageSurface(string sessionId)
     {
-        IBrowserContext ctx = _manager.RequireStoredSession(sessionId);
+        BrowserStoredSession ctx = _manager.RequireStoredSession(sessionId);
         return ctx.PrimaryPage;
     }
 

@@ -18,7 +18,7 @@ public sealed class InteractionTools
 
     private ILocator Css(string sessionId, string selector)
     {
-        IBrowserContext ctx = _manager.RequireStoredSession(sessionId);
+        BrowserStoredSession ctx = _manager.RequireStoredSession(sessionId);
         return ctx.PrimaryPage.Locator(selector);
     }
 
@@ -65,7 +65,7 @@ public sealed class InteractionTools
     [Description("Use Playwright key tokens (ArrowDown, Control+KeyA, ...)")]
     public async Task<string> KeyboardPress(string sessionId, string keyToken)
     {
-        IBrowserContext ctx = _manager.RequireStoredSession(sessionId);
+        BrowserStoredSession ctx = _manager.RequireStoredSession(sessionId);
         await ctx.PrimaryPage.Keyboard
             .PressAsync(keyToken)
             .ConfigureAwait(false);

@@ -17,7 +17,7 @@ public sealed class NavigationTools
 
     private IPage PageSurface(string sessionIdentifier)
     {
-        IBrowserContext context = _manager.RequireStoredSession(sessionIdentifier);
+        BrowserStoredSession context = _manager.RequireStoredSession(sessionIdentifier);
         return context.PrimaryPage;
     }
 
