@@ -37,18 +37,20 @@ public sealed class McpServerFixture : IAsyncLifetime
         File.WriteAllText(path, html);
         return new Uri(path).AbsoluteUri;
     }
+}
 
-    public ValueTask<CallToolResult> CallAsync(string tool, object arguments) => CallAsync(Client, tool, arguments);
-
-    public static ValueTask<CallToolResult> CallAsync(McpClient client, string tool, object arguments)
+/// <summary>
+/// Calls a tool by name with the arguments of an anonymous object, as an MCP client sends them.
+/// </summary>
+public static class McpClientCalls
+{
+    public static ValueTask<CallToolResult> CallAsync(this McpClient client, string tool, object arguments)
         => client.CallToolAsync(tool,
             JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(arguments)));
 
-    public Task<string> TextAsync(string tool, object arguments) => TextAsync(Client, tool, arguments);
-
-    public static async Task<string> TextAsync(McpClient client, string tool, object arguments)
+    public static async Task<string> TextAsync(this McpClient client, string tool, object arguments)
     {
-        CallToolResult result = await CallAsync(client, tool, arguments);
+        CallToolResult result = await client.CallAsync(tool, arguments);
         var text = Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text;
         Assert.False(result.IsError == true, $"{tool}: {text}");
         return text;

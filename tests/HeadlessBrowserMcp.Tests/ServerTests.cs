@@ -14,11 +14,11 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
         _server = server;
     }
 
-    private Task<string> OpenAsync() => _server.TextAsync("browser_open_session", new { });
+    private Task<string> OpenAsync() => _server.Client.TextAsync("browser_open_session", new { });
 
-    private async Task<string[]> ListAsync(McpClient client)
+    private static async Task<string[]> ListAsync(McpClient client)
     {
-        string listed = await McpServerFixture.TextAsync(client, "browser_list_sessions", new { });
+        string listed = await client.TextAsync("browser_list_sessions", new { });
         return JsonSerializer.Deserialize<string[]>(JsonDocument.Parse(listed).RootElement.GetProperty("sessionIds"))!;
     }
 
@@ -47,18 +47,18 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
     public async Task SessionsOpenWithTheirOwnViewportAndUserAgentAndClose()
     {
         string plain = await OpenAsync();
-        string sized = await _server.TextAsync("browser_open_session",
+        string sized = await _server.Client.TextAsync("browser_open_session",
             new { viewportWidth = 400, viewportHeight = 300, userAgent = "HeadlessBrowserMcpTest/1.0" });
 
-        Assert.Equal("[\"HeadlessBrowserMcpTest/1.0\",400,300]", await _server.TextAsync("browser_evaluate",
+        Assert.Equal("[\"HeadlessBrowserMcpTest/1.0\",400,300]", await _server.Client.TextAsync("browser_evaluate",
             new { sessionId = sized, javascriptExpressionSnippet = "[navigator.userAgent, innerWidth, innerHeight]" }));
         Assert.Contains(plain, await ListAsync(_server.Client));
         Assert.Contains(sized, await ListAsync(_server.Client));
 
-        Assert.Equal("closed", await _server.TextAsync("browser_close_session", new { sessionId = plain }));
+        Assert.Equal("closed", await _server.Client.TextAsync("browser_close_session", new { sessionId = plain }));
         Assert.DoesNotContain(plain, await ListAsync(_server.Client));
 
-        CallToolResult unknown = await _server.CallAsync("browser_get_url", new { sessionIdentifier = plain });
+        CallToolResult unknown = await _server.Client.CallAsync("browser_get_url", new { sessionIdentifier = plain });
         Assert.True(unknown.IsError);
         Assert.Contains(sized, await ListAsync(_server.Client));
     }
@@ -68,15 +68,14 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
     {
         await using McpClient client = await McpServerFixture.StartServerAsync(
             new Dictionary<string, string?> { ["Browser__MaxSessions"] = "2" });
-        string first = await McpServerFixture.TextAsync(client, "browser_open_session", new { });
-        string second = await McpServerFixture.TextAsync(client, "browser_open_session", new { });
-        await McpServerFixture.TextAsync(client, "browser_get_url", new { sessionIdentifier = first });
+        string first = await client.TextAsync("browser_open_session", new { });
+        string second = await client.TextAsync("browser_open_session", new { });
+        await client.TextAsync("browser_get_url", new { sessionIdentifier = first });
 
-        string third = await McpServerFixture.TextAsync(client, "browser_open_session", new { });
+        string third = await client.TextAsync("browser_open_session", new { });
 
         Assert.Equal(new[] { first, third }.Order(), await ListAsync(client));
-        Assert.True((await McpServerFixture.CallAsync(client, "browser_get_url",
-            new { sessionIdentifier = second })).IsError);
+        Assert.True((await client.CallAsync("browser_get_url", new { sessionIdentifier = second })).IsError);
     }
 
     [Fact]
@@ -86,14 +85,14 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
         string first = _server.Page("nav-first.html", "<title>First</title><a href=\"nav-second.html\">next</a>");
         string session = await OpenAsync();
 
-        Assert.Equal(first, await _server.TextAsync("browser_navigate",
+        Assert.Equal(first, await _server.Client.TextAsync("browser_navigate",
             new { sessionIdentifier = session, url = first, waitUntilKeyword = "domcontentloaded" }));
-        Assert.Equal("First", await _server.TextAsync("browser_get_title", new { sessionIdentifier = session }));
-        await _server.TextAsync("browser_click", new { sessionId = session, selector = "a" });
-        Assert.Equal(second, await _server.TextAsync("browser_get_url", new { sessionIdentifier = session }));
-        Assert.Equal(first, await _server.TextAsync("browser_back", new { sessionIdentifier = session }));
-        Assert.Equal(second, await _server.TextAsync("browser_forward", new { sessionIdentifier = session }));
-        Assert.Equal(second, await _server.TextAsync("browser_reload", new { sessionIdentifier = session }));
+        Assert.Equal("First", await _server.Client.TextAsync("browser_get_title", new { sessionIdentifier = session }));
+        await _server.Client.TextAsync("browser_click", new { sessionId = session, selector = "a" });
+        Assert.Equal(second, await _server.Client.TextAsync("browser_get_url", new { sessionIdentifier = session }));
+        Assert.Equal(first, await _server.Client.TextAsync("browser_back", new { sessionIdentifier = session }));
+        Assert.Equal(second, await _server.Client.TextAsync("browser_forward", new { sessionIdentifier = session }));
+        Assert.Equal(second, await _server.Client.TextAsync("browser_reload", new { sessionIdentifier = session }));
     }
 
     [Fact]
@@ -108,19 +107,19 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
             <script>document.addEventListener('keydown', e => keys.textContent = e.key);</script>
             """);
         string session = await OpenAsync();
-        await _server.TextAsync("browser_navigate", new { sessionIdentifier = session, url = page });
+        await _server.Client.TextAsync("browser_navigate", new { sessionIdentifier = session, url = page });
 
-        Assert.Equal("filled", await _server.TextAsync("browser_fill",
+        Assert.Equal("filled", await _server.Client.TextAsync("browser_fill",
             new { sessionId = session, selector = "#name", value = "Ada" }));
-        await _server.TextAsync("browser_click", new { sessionId = session, selector = "#greet" });
-        Assert.Equal("selected", await _server.TextAsync("browser_select_option",
+        await _server.Client.TextAsync("browser_click", new { sessionId = session, selector = "#greet" });
+        Assert.Equal("selected", await _server.Client.TextAsync("browser_select_option",
             new { sessionId = session, selector = "#pick", literalValue = "b" }));
-        Assert.Equal("hovered", await _server.TextAsync("browser_hover",
+        Assert.Equal("hovered", await _server.Client.TextAsync("browser_hover",
             new { sessionId = session, selector = "#hoverTarget" }));
-        Assert.Equal("pressed", await _server.TextAsync("browser_press_key",
+        Assert.Equal("pressed", await _server.Client.TextAsync("browser_press_key",
             new { sessionId = session, keyToken = "ArrowDown" }));
 
-        Assert.Equal("[\"Hello Ada\",\"b\",\"hovered\",\"ArrowDown\"]", await _server.TextAsync("browser_evaluate",
+        Assert.Equal("[\"Hello Ada\",\"b\",\"hovered\",\"ArrowDown\"]", await _server.Client.TextAsync("browser_evaluate",
             new
             {
                 sessionId = session,
@@ -135,27 +134,27 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
             "<html><head><title>Extract</title></head><body><p id=\"para\">Para <b>bold</b></p>" +
             "<a href=\"target.html\"> Target </a></body></html>");
         string session = await OpenAsync();
-        await _server.TextAsync("browser_navigate", new { sessionIdentifier = session, url = page });
+        await _server.Client.TextAsync("browser_navigate", new { sessionIdentifier = session, url = page });
 
-        Assert.Equal("Para bold\n\nTarget", await _server.TextAsync("browser_get_text", new { sessionId = session }));
-        Assert.Equal("Para bold", await _server.TextAsync("browser_get_text",
+        Assert.Equal("Para bold\n\nTarget", await _server.Client.TextAsync("browser_get_text", new { sessionId = session }));
+        Assert.Equal("Para bold", await _server.Client.TextAsync("browser_get_text",
             new { sessionId = session, selectorOrNull = "#para" }));
-        Assert.Contains("<title>Extract</title>", await _server.TextAsync("browser_get_html", new { sessionId = session }));
-        Assert.Equal("Para <b>bold</b>", await _server.TextAsync("browser_get_html",
+        Assert.Contains("<title>Extract</title>", await _server.Client.TextAsync("browser_get_html", new { sessionId = session }));
+        Assert.Equal("Para <b>bold</b>", await _server.Client.TextAsync("browser_get_html",
             new { sessionId = session, selectorOrNull = "#para" }));
 
         var link = Assert.Single(JsonDocument.Parse(
-            await _server.TextAsync("browser_list_links", new { sessionId = session })).RootElement.EnumerateArray());
+            await _server.Client.TextAsync("browser_list_links", new { sessionId = session })).RootElement.EnumerateArray());
         Assert.Equal(new Uri(new Uri(page), "target.html").AbsoluteUri, link.GetProperty("href").GetString());
         Assert.Equal("Target", link.GetProperty("text").GetString());
 
-        CallToolResult shot = await _server.CallAsync("browser_screenshot", new { sessionId = session });
+        CallToolResult shot = await _server.Client.CallAsync("browser_screenshot", new { sessionId = session });
         var image = Assert.IsType<ImageContentBlock>(Assert.Single(shot.Content));
         Assert.Equal("image/png", image.MimeType);
         Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A },
             image.DecodedData.ToArray().Take(8));
 
-        Assert.Equal("\"Extract\"", await _server.TextAsync("browser_evaluate",
+        Assert.Equal("\"Extract\"", await _server.Client.TextAsync("browser_evaluate",
             new { sessionId = session, javascriptExpressionSnippet = "document.title" }));
     }
 
@@ -170,19 +169,19 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
             </script>
             """);
         string session = await OpenAsync();
-        await _server.TextAsync("browser_navigate", new { sessionIdentifier = session, url = page });
+        await _server.Client.TextAsync("browser_navigate", new { sessionIdentifier = session, url = page });
 
-        Assert.Equal("visible", await _server.TextAsync("browser_wait_for_selector",
+        Assert.Equal("visible", await _server.Client.TextAsync("browser_wait_for_selector",
             new { sessionId = session, cssSelector = "#late" }));
-        CallToolResult missing = await _server.CallAsync("browser_wait_for_selector",
+        CallToolResult missing = await _server.Client.CallAsync("browser_wait_for_selector",
             new { sessionId = session, cssSelector = "#never", timeoutMilliseconds = 300 });
         Assert.True(missing.IsError);
 
-        Assert.Equal("url-seen", await _server.TextAsync("browser_wait_for_url",
+        Assert.Equal("url-seen", await _server.Client.TextAsync("browser_wait_for_url",
             new { sessionId = session, substringOrGlobPattern = "waits.html#done" }));
-        Assert.Equal("url-seen", await _server.TextAsync("browser_wait_for_url",
+        Assert.Equal("url-seen", await _server.Client.TextAsync("browser_wait_for_url",
             new { sessionId = session, substringOrGlobPattern = "**/waits.html#done", timeoutMilliseconds = 2000 }));
-        Assert.Equal("networkidle", await _server.TextAsync("browser_wait_for_load_state",
+        Assert.Equal("networkidle", await _server.Client.TextAsync("browser_wait_for_load_state",
             new { sessionId = session, slug = "networkidle" }));
     }
 }
