@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using HeadlessBrowserMcp.Browser;
 using Microsoft.Playwright;
@@ -43,9 +44,11 @@ public sealed class WaitTools
             {
                 Timeout = ResolveTimeoutFloating(timeoutMilliseconds)
             };
-        string expression = NormalizeGlob(substringOrGlobPattern.Trim());
+        string expression = substringOrGlobPattern.Trim();
 
-        await PageSurface(sessionId).WaitForURLAsync(expression, options)
+        await (expression.Contains('*', StringComparison.Ordinal)
+                ? PageSurface(sessionId).WaitForURLAsync(expression, options)
+                : PageSurface(sessionId).WaitForURLAsync(NormalizeGlob(expression), options))
             .ConfigureAwait(false);
         return "url-seen";
     }
@@ -70,10 +73,8 @@ public sealed class WaitTools
             ? null
             : (float)timeoutMillisecondsCandidate.Value;
 
-    private static string NormalizeGlob(string rawExpression)
+    private static Regex NormalizeGlob(string rawExpression)
     {
-        return rawExpression.Contains('*', StringComparison.Ordinal)
-            ? rawExpression
-            : $"**/*{rawExpression}*";
+        return new Regex(Regex.Escape(rawExpression));
     }
 }

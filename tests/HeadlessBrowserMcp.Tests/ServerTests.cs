@@ -180,6 +180,8 @@ public sealed class ServerTests : IClassFixture<McpServerFixture>
         Assert.Equal("url-seen", await _server.Client.TextAsync("browser_wait_for_url",
             new { sessionId = session, substringOrGlobPattern = "waits.html#done" }));
         Assert.Equal("url-seen", await _server.Client.TextAsync("browser_wait_for_url",
+            new { sessionId = session, substringOrGlobPattern = Path.GetFileName(_server.Pages), timeoutMilliseconds = 2000 }));
+        Assert.Equal("url-seen", await _server.Client.TextAsync("browser_wait_for_url",
             new { sessionId = session, substringOrGlobPattern = "**/waits.html#done", timeoutMilliseconds = 2000 }));
         Assert.Equal("networkidle", await _server.Client.TextAsync("browser_wait_for_load_state",
             new { sessionId = session, slug = "networkidle" }));
