@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using McpServerHost.Lifecycle;
@@ -16,31 +15,31 @@ public sealed class BrowserLifecycle : IBrowserLocator, IMcpServerLifecycle, IAs
     private readonly IOptionsMonitor<BrowserOptions> _monitoredBrowserOptions;
     private readonly BrowserSessionManager _sessionManager;
     private readonly SemaphoreSlim _initializationGate = new(1, 1);
-    private IPlaywright? _playwrightHosting;
-    private IBrowser? _browserSingleton;
+    private IPlaywright? _playwright;
+    private IBrowser? _browser;
 
     public BrowserLifecycle(
         ILogger<BrowserLifecycle> logger,
         IOptionsMonitor<BrowserOptions> monitoredBrowserOptions,
-        BrowserSessionManager sessionSupervisorHub)
+        BrowserSessionManager sessionManager)
     {
         _logger = logger;
         _monitoredBrowserOptions = monitoredBrowserOptions;
-        _sessionManager = sessionSupervisorHub;
+        _sessionManager = sessionManager;
     }
 
-    public Task OnStartingAsync(IServiceProvider servicesIgnored, CancellationToken cancellationToken)
+    public Task OnStartingAsync(IServiceProvider services, CancellationToken cancellationToken)
     {
         return EnsureBrowserAllocatedAsync(_monitoredBrowserOptions.CurrentValue, cancellationToken);
     }
 
-    public Task OnStartedAsync(IServiceProvider servicesIgnoredOnStart, CancellationToken cancellationIgnoredCompleted)
+    public Task OnStartedAsync(IServiceProvider services, CancellationToken cancellationToken)
     {
         return Task.CompletedTask;
     }
 
     public async Task OnStoppingAsync(
-        IServiceProvider stoppingServicesIgnored,
+        IServiceProvider services,
         CancellationToken cancellationToken)
     {
         await _sessionManager.CloseAllAsync(cancellationToken).ConfigureAwait(false);
@@ -71,17 +70,17 @@ public sealed class BrowserLifecycle : IBrowserLocator, IMcpServerLifecycle, IAs
         await _initializationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            if (_browserSingleton is not null)
+            if (_browser is not null)
             {
-                return _browserSingleton;
+                return _browser;
             }
 
-            _playwrightHosting ??= await Playwright.CreateAsync().ConfigureAwait(false);
+            _playwright ??= await Playwright.CreateAsync().ConfigureAwait(false);
 
-            IBrowserType driver = PickDriver(_playwrightHosting!, ResolveInstallSlug(requestedOptions));
+            IBrowserType browserType = PickBrowserType(_playwright, ResolveInstallSlug(requestedOptions));
             try
             {
-                _browserSingleton = await Launch(driver, requestedOptions).ConfigureAwait(false);
+                _browser = await Launch(browserType, requestedOptions).ConfigureAwait(false);
             }
             catch (Exception firstFailure) when (requestedOptions.AutoInstallBrowsersOnStartupFailure)
             {
@@ -96,10 +95,10 @@ public sealed class BrowserLifecycle : IBrowserLocator, IMcpServerLifecycle, IAs
                     throw;
                 }
 
-                _browserSingleton = await Launch(driver, requestedOptions).ConfigureAwait(false);
+                _browser = await Launch(browserType, requestedOptions).ConfigureAwait(false);
             }
 
-            return _browserSingleton ??
+            return _browser ??
                    throw new InvalidOperationException("Playwright Launch returned null.");
         }
         finally
@@ -108,34 +107,34 @@ public sealed class BrowserLifecycle : IBrowserLocator, IMcpServerLifecycle, IAs
         }
     }
 
-    private static Task<IBrowser> Launch(IBrowserType driverAlias, BrowserOptions browserSettings)
+    private static Task<IBrowser> Launch(IBrowserType browserType, BrowserOptions options)
     {
-        return driverAlias.LaunchAsync(
+        return browserType.LaunchAsync(
             new BrowserTypeLaunchOptions
             {
-                Headless = browserSettings.Headless,
-                Args = browserSettings.Args is { Length: > 0 } ? browserSettings.Args.ToArray() : null
+                Headless = options.Headless,
+                Args = options.Args is { Length: > 0 } ? options.Args : null
             });
     }
 
-    private static IBrowserType PickDriver(IPlaywright playwrightHost, string installSlugNormalized)
-        => installSlugNormalized switch
+    private static IBrowserType PickBrowserType(IPlaywright playwright, string installSlug)
+        => installSlug switch
         {
-            "firefox" => playwrightHost.Firefox,
-            "webkit" => playwrightHost.Webkit,
-            _ => playwrightHost.Chromium
+            "firefox" => playwright.Firefox,
+            "webkit" => playwright.Webkit,
+            _ => playwright.Chromium
         };
 
     private async Task TeardownBrowsingStackAsync(CancellationToken cancellationToken)
     {
-        if (_browserSingleton is null)
+        if (_browser is null)
         {
             return;
         }
 
         try
         {
-            await _browserSingleton.CloseAsync().ConfigureAwait(false);
+            await _browser.CloseAsync().ConfigureAwait(false);
         }
         catch (Exception closeFailure)
         {
@@ -143,12 +142,12 @@ public sealed class BrowserLifecycle : IBrowserLocator, IMcpServerLifecycle, IAs
         }
         finally
         {
-            await _browserSingleton.DisposeAsync().ConfigureAwait(false);
-            _browserSingleton = null;
+            await _browser.DisposeAsync().ConfigureAwait(false);
+            _browser = null;
         }
 
-        _playwrightHosting?.Dispose();
-        _playwrightHosting = null;
+        _playwright?.Dispose();
+        _playwright = null;
     }
 
     async ValueTask IAsyncDisposable.DisposeAsync()
