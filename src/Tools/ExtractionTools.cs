@@ -66,9 +66,9 @@ public sealed class ExtractionTools
     }
 
     [McpServerTool(Name = "browser_screenshot")]
-    public async Task<CallToolResult> Shot(string sessionId, bool fullPage = false)
+    public async Task<CallToolResult> Screenshot(string sessionId, bool fullPage = false)
     {
-        byte[] patPayload = await PageSurface(sessionId).ScreenshotAsync(
+        byte[] png = await PageSurface(sessionId).ScreenshotAsync(
                 new PageScreenshotOptions
                 {
                     Type = ScreenshotType.Png,
@@ -79,7 +79,7 @@ public sealed class ExtractionTools
         {
             Content =
             [
-                ImageContentBlock.FromBytes(patPayload, "image/png")
+                ImageContentBlock.FromBytes(png, "image/png")
             ]
         };
     }

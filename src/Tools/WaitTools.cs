@@ -24,7 +24,7 @@ public sealed class WaitTools
     }
 
     [McpServerTool(Name = "browser_wait_for_selector")]
-    public async Task<string> WaitLocator(string sessionId, string cssSelector, int? timeoutMilliseconds = null)
+    public async Task<string> WaitForSelector(string sessionId, string cssSelector, int? timeoutMilliseconds = null)
     {
         LocatorWaitForOptions? options = timeoutMilliseconds is null
             ? null
@@ -37,7 +37,7 @@ public sealed class WaitTools
 
     [McpServerTool(Name = "browser_wait_for_url")]
     [Description("Playwright URL glob; auto-wraps plain substrings.")]
-    public async Task<string> UrlGuard(string sessionId, string substringOrGlobPattern, int? timeoutMilliseconds = null)
+    public async Task<string> WaitForUrl(string sessionId, string substringOrGlobPattern, int? timeoutMilliseconds = null)
     {
         PageWaitForURLOptions options =
             new PageWaitForURLOptions
@@ -48,13 +48,13 @@ public sealed class WaitTools
 
         await (expression.Contains('*', StringComparison.Ordinal)
                 ? PageSurface(sessionId).WaitForURLAsync(expression, options)
-                : PageSurface(sessionId).WaitForURLAsync(NormalizeGlob(expression), options))
+                : PageSurface(sessionId).WaitForURLAsync(SubstringPattern(expression), options))
             .ConfigureAwait(false);
         return "url-seen";
     }
 
     [McpServerTool(Name = "browser_wait_for_load_state")]
-    public async Task<string> LoadAwait(string sessionId, string slug = "load")
+    public async Task<string> WaitForLoadState(string sessionId, string slug = "load")
     {
         LoadState navigationPhase = slug.Trim().ToLowerInvariant() switch
         {
@@ -73,8 +73,8 @@ public sealed class WaitTools
             ? null
             : (float)timeoutMillisecondsCandidate.Value;
 
-    private static Regex NormalizeGlob(string rawExpression)
+    private static Regex SubstringPattern(string substring)
     {
-        return new Regex(Regex.Escape(rawExpression));
+        return new Regex(Regex.Escape(substring));
     }
 }
