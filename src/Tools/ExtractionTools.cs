@@ -20,8 +20,8 @@ public sealed class ExtractionTools
 
     private IPage PageSurface(string sessionId)
     {
-        BrowserStoredSession ctx = _manager.RequireStoredSession(sessionId);
-        return ctx.PrimaryPage;
+        BrowserStoredSession session = _manager.RequireStoredSession(sessionId);
+        return session.PrimaryPage;
     }
 
     [McpServerTool(Name = "browser_get_text")]

@@ -18,8 +18,8 @@ public sealed class InteractionTools
 
     private ILocator Css(string sessionId, string selector)
     {
-        BrowserStoredSession ctx = _manager.RequireStoredSession(sessionId);
-        return ctx.PrimaryPage.Locator(selector);
+        BrowserStoredSession session = _manager.RequireStoredSession(sessionId);
+        return session.PrimaryPage.Locator(selector);
     }
 
     private static LocatorClickOptions? ClickTimeout(int? milliseconds)
@@ -65,8 +65,8 @@ public sealed class InteractionTools
     [Description("Use Playwright key tokens (ArrowDown, Control+KeyA, ...)")]
     public async Task<string> KeyboardPress(string sessionId, string keyToken)
     {
-        BrowserStoredSession ctx = _manager.RequireStoredSession(sessionId);
-        await ctx.PrimaryPage.Keyboard
+        BrowserStoredSession session = _manager.RequireStoredSession(sessionId);
+        await session.PrimaryPage.Keyboard
             .PressAsync(keyToken)
             .ConfigureAwait(false);
         return "pressed";

@@ -17,8 +17,8 @@ public sealed class NavigationTools
 
     private IPage PageSurface(string sessionIdentifier)
     {
-        BrowserStoredSession context = _manager.RequireStoredSession(sessionIdentifier);
-        return context.PrimaryPage;
+        BrowserStoredSession session = _manager.RequireStoredSession(sessionIdentifier);
+        return session.PrimaryPage;
     }
 
     [McpServerTool(Name = "browser_navigate")]
