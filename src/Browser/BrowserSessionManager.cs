@@ -279,7 +279,7 @@ public sealed class BrowserSessionManager : IAsyncDisposable
                 Height = original.DefaultViewport.Height
             },
             UserAgent = original.UserAgent,
-            Args = original.Args?.Length is null
+            Args = original.Args is null
                 ? Array.Empty<string>()
                 : (string[])original.Args.Clone()
         };

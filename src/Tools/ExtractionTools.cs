@@ -30,8 +30,7 @@ public sealed class ExtractionTools
         IPage page = PageSurface(sessionId);
         if (!string.IsNullOrWhiteSpace(selectorOrNull))
         {
-            ILocator located = page.Locator(selectorOrNull);
-            return located.InnerTextAsync();
+            return page.Locator(selectorOrNull).InnerTextAsync();
         }
 
         return page.InnerTextAsync("body");
@@ -43,7 +42,7 @@ public sealed class ExtractionTools
         IPage page = PageSurface(sessionId);
         if (!string.IsNullOrWhiteSpace(selectorOrNull))
         {
-            return page.InnerHTMLAsync(selectorOrNull, new PageInnerHTMLOptions());
+            return page.InnerHTMLAsync(selectorOrNull);
         }
 
         return page.ContentAsync();
