@@ -45,10 +45,11 @@ public sealed class WaitTools
                 Timeout = ResolveTimeoutFloating(timeoutMilliseconds)
             };
         string expression = substringOrGlobPattern.Trim();
+        IPage page = PageSurface(sessionId);
 
         await (expression.Contains('*', StringComparison.Ordinal)
-                ? PageSurface(sessionId).WaitForURLAsync(expression, options)
-                : PageSurface(sessionId).WaitForURLAsync(SubstringPattern(expression), options))
+                ? page.WaitForURLAsync(expression, options)
+                : page.WaitForURLAsync(SubstringPattern(expression), options))
             .ConfigureAwait(false);
         return "url-seen";
     }
